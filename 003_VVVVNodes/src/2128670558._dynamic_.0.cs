@@ -192,12 +192,14 @@ namespace VVVV.Nodes
 						}
 
 						// A new Tilesize needs a texture of a different size, so the bin is
-						// rebuilt and its metadata replaced; the freshly created Info has Level,
-						// Col and Row of 0, so a new tile at 0/0/0 is not flagged for update.
+						// rebuilt and its metadata replaced; the new Info keeps the tile just
+						// decoded, and has Level, Col and Row of 0, so a new tile at 0/0/0 is
+						// not flagged for update.
 						if (info.Tilesize != FTilesize[i])
 						{
 							textureOut.Dispose();
 							textureOut = CreateTextureResource(i);
+							textureOut.Metadata.TileBM = info.TileBM;
 							info = textureOut.Metadata;
 
 						}
