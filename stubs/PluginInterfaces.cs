@@ -1,7 +1,6 @@
 // Stand-in for the patching host's plug-in SDK (VVVV.PluginInterfaces), which can't be had here:
 // only the members that the nodes and the example host call.
 using System;
-using System.Collections.Generic;
 
 namespace VVVV.PluginInterfaces.V1
 {
