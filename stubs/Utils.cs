@@ -60,12 +60,12 @@ namespace VVVV.Utils.SlimDX
 			return new Texture(width, height);
 		}
 
-		// Copies the bitmap's pixels into the texture; texels that the bitmap doesn't cover, or all of them when it is null, are cleared.
+		// Copies the bitmap's pixels into the texture; texels that the bitmap doesn't cover are cleared.
 		public static void CopyBitmapToTexture(Bitmap bitmap, Texture texture)
 		{
 			for (int y = 0; y < texture.Height; y++)
 				for (int x = 0; x < texture.Width; x++)
-					texture.Pixels[y * texture.Width + x] = bitmap != null && x < bitmap.Width && y < bitmap.Height ? bitmap.GetPixel(x, y).ToArgb() : 0;
+					texture.Pixels[y * texture.Width + x] = x < bitmap.Width && y < bitmap.Height ? bitmap.GetPixel(x, y).ToArgb() : 0;
 		}
 	}
 }

@@ -104,9 +104,8 @@ namespace VVVV.Nodes
 
 			if (FFilename.IsChanged)
 			{
-				// With FailIfMissing=False a missing file is created empty, and the metadata query
-				// then fails because it has no tables.
-				string cs = string.Format("Data Source={0}; FailIfMissing=False", FFilename[0]);
+				// With FailIfMissing=True a missing file is not created empty; Open fails instead.
+				string cs = string.Format("Data Source={0}; FailIfMissing=True", FFilename[0]);
 				using (SQLiteConnection con = new SQLiteConnection( cs ) )
 				{
 					con.Open();
@@ -114,19 +113,19 @@ namespace VVVV.Nodes
 					// The name is compared in lower case, so 'Bounds' or 'BOUNDS' also match.
 					Metadata.CommandText = "SELECT [value] FROM [metadata] WHERE lower([name]) = 'bounds';";
 					object res = Metadata.ExecuteScalar();
-					string s = res.ToString(); //for example '-116.1767736,32.5236913,-113.8759511,39.01503109'
+					string s = Convert.ToString(res); //no bounds row gives "". For example '-116.1767736,32.5236913,-113.8759511,39.01503109'
 
 					// Convert boundsStr into an array of 4 numbers
 					string[] boundsStrings = s.Split( ',' );
-					FLogger.Log( LogType.Debug, "Bounds: " + res.ToString() );
+					FLogger.Log( LogType.Debug, "Bounds: " + s );
 					if (boundsStrings.Length != 4)
 					{
 						FLogger.Log( LogType.Debug, string.Format( "The MBTiles cache file {0} has invalid bounds in the metadata.", FFilename[0] ) );
 					}
 
-					// The array is sized from the split, so bounds text with fewer than 4 parts
-					// makes the Vector4D below fail; entries that do not parse become 0.
-					double[] bounds = new double[boundsStrings.Length];
+					// The array has at least 4 entries, so bounds text with fewer parts leaves the
+					// missing ones at 0, as are entries that do not parse.
+					double[] bounds = new double[Math.Max( boundsStrings.Length, 4 )];
 					for (int i = 0; i < boundsStrings.Length; i++)
 					{
 						double x;
@@ -144,7 +143,7 @@ namespace VVVV.Nodes
 			// if input pins have changed
 			if (FLevel.IsChanged || FCol.IsChanged || FRow.IsChanged || FTilesize.IsChanged || FFilename.IsChanged)
 			{
-				string cs = string.Format("Data Source={0}; FailIfMissing=False", FFilename[0]);
+				string cs = string.Format("Data Source={0}; FailIfMissing=True", FFilename[0]);
 				using (SQLiteConnection con = new SQLiteConnection( cs )) 
 				{
 					con.Open();
@@ -165,13 +164,14 @@ namespace VVVV.Nodes
 							// ExecuteScalar gives null when no tile row matches, and the null
 							// check below handles that case.
 							Byte[] BLOBData = (Byte[])Bitmap.ExecuteScalar();
+							if (info.TileBM != null) info.TileBM.Dispose();
 							if (BLOBData == null)
 							{
 
 								FLogger.Log( LogType.Debug, "Tile not found for position " + FLevel[i] + "/" +  FCol[i] + "/" +  FRow[i] );
-								// With no tile found, TileBM is cleared so an earlier tile is not
-								// shown at the new position.
-								info.TileBM = null;
+								// With no tile found, TileBM becomes a blank tile so an earlier tile
+								// is not shown at the new position.
+								info.TileBM = new Bitmap( Math.Max( FTilesize[i], 1 ), Math.Max( FTilesize[i], 1 ) );
 							}
 							else {
 								FLogger.Log( LogType.Debug, "Tile found for position " + FLevel[i] + "/" + FCol[i] + "/" + FRow[i] );
@@ -205,8 +205,9 @@ namespace VVVV.Nodes
 						}
 						// Level, Col and Row are recorded only when they differ from the stored
 						// values, so the texture is re-uploaded only for bins whose tile position
-						// moved; bins left unchanged keep their texture with NeedsUpdate false.
-						if (info.Level != FLevel[i] || info.Col != FCol[i] || info.Row != FRow[i])
+						// moved or whose file changed; other bins keep their texture with
+						// NeedsUpdate false.
+						if (FFilename.IsChanged || info.Level != FLevel[i] || info.Col != FCol[i] || info.Row != FRow[i])
 						{
 							info.Level = FLevel[i];
 							info.Col = FCol[i];
@@ -237,11 +238,12 @@ namespace VVVV.Nodes
 				enc.Save( outStream );
 				// Re-encoding as BMP turns the WPF image into a System.Drawing.Bitmap that
 				// CopyBitmapToTexture can read.
-				Bitmap bitmap = new System.Drawing.Bitmap( outStream );
-
-				// The copy keeps the returned Bitmap usable after outStream is disposed, since a
-				// Bitmap built from a stream needs that stream to stay open.
-				return new Bitmap( bitmap );
+				using (Bitmap bitmap = new System.Drawing.Bitmap( outStream ))
+				{
+					// The copy keeps the returned Bitmap usable after outStream is disposed, since a
+					// Bitmap built from a stream needs that stream to stay open.
+					return new Bitmap( bitmap );
+				}
 			}
 		}
 

@@ -87,9 +87,9 @@ namespace VVVV.Nodes
 			var Bounds = new Vector4D(0,0,0,0);
 			if (FFilename.IsChanged)
 			{
-				// FailIfMissing=False means a wrong path opens a new empty database instead of
-				// failing. The metadata query then throws because the table does not exist.
-				var ConnectionString = string.Format("Data Source={0}; FailIfMissing=False", FFilename[0]);
+				// FailIfMissing=True means a wrong path fails to open instead of creating a new
+				// empty database.
+				var ConnectionString = string.Format("Data Source={0}; FailIfMissing=True", FFilename[0]);
 				using (var c = new SQLiteConnection(ConnectionString))
 				{
 					c.Open();
@@ -97,23 +97,22 @@ namespace VVVV.Nodes
 					command.CommandText = "SELECT [value] FROM [metadata] WHERE lower([name]) = 'bounds';";
 					var BoundsData = command.ExecuteScalar();
 					// The bounds value is split on commas into four numbers. If the bounds row is
-					// missing, ExecuteScalar returns null and the ToString call throws.
-					var SplitBoundsData = BoundsData.ToString().Split(',');
-					FLogger.Log(LogType.Debug, "Bounds: " + BoundsData.ToString());
+					// missing, ExecuteScalar returns null, which Convert.ToString turns into "".
+					var SplitBoundsData = Convert.ToString(BoundsData).Split(',');
+					FLogger.Log(LogType.Debug, "Bounds: " + BoundsData);
 					if (SplitBoundsData.Length != 4)
 					{
 						FLogger.Log(LogType.Debug, string.Format("The MBTiles cache file {0} has invalid bounds in the metadata.", FFilename[0]));
 					}
 						// This runs even when the length check fails. With fewer than four parts,
-						// the indexing on the Vector4D line throws. Extra parts are ignored.
-						double[] BoundsToCopy = new double[SplitBoundsData.Length];
+						// the missing ones stay 0. Extra parts are ignored.
+						double[] BoundsToCopy = new double[Math.Max(SplitBoundsData.Length, 4)];
 						for (int i = 0; i < SplitBoundsData.Length; i++)
 						{
 							double val;
 							// Parsing uses the invariant culture, so the decimal separator is
-							// always '.'. AllowDecimalPoint does not accept a leading sign, so a
-							// negative value such as "-180.0" fails and leaves val at 0.
-							Double.TryParse(SplitBoundsData[i], System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out val);
+							// always '.'. Float accepts a leading sign, so "-180.0" is -180.
+							Double.TryParse(SplitBoundsData[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
 							BoundsToCopy[i] = val;
 						}
 					Bounds = new Vector4D(BoundsToCopy[0],BoundsToCopy[1],BoundsToCopy[2],BoundsToCopy[3]);
@@ -123,7 +122,7 @@ namespace VVVV.Nodes
 			
 			if (FLevel.IsChanged || FCol.IsChanged || FRow.IsChanged || FTilesize.IsChanged || FFilename.IsChanged)
 			{
-				var ConnectionString = string.Format("Data Source={0}; FailIfMissing=False", FFilename[0]);
+				var ConnectionString = string.Format("Data Source={0}; FailIfMissing=True", FFilename[0]);
 				var connection = new SQLiteConnection(ConnectionString);
 				connection.Open();
 				//update the number of instances based on overall slice count
@@ -140,10 +139,12 @@ namespace VVVV.Nodes
 						command.Parameters.Add(new SQLiteParameter("col", FCol[i]));
 						command.Parameters.Add(new SQLiteParameter("row", FRow[i]));
 						var tileData = (byte[]) command.ExecuteScalar();
+						if (info.TileBM != null) info.TileBM.Dispose();
 						if (tileData == null) 
 						{
 							FLogger.Log(LogType.Debug, "Tile not found for position " + FLevel[i] + "/" + FCol[i] + "/" + FRow[i]);
-							info.TileBM = null;
+							// a blank tile, so an earlier tile is not shown at the new position
+							info.TileBM = new Bitmap(Math.Max(FTilesize[i], 1), Math.Max(FTilesize[i], 1));
 						} else {
 							FLogger.Log(LogType.Debug, "Tile found for position " + FLevel[i] + "/" + FCol[i] + "/" + FRow[i]);
 							BitmapImage bi = new BitmapImage();
@@ -163,11 +164,12 @@ namespace VVVV.Nodes
 					{
 						resource.Dispose();
 						resource = CreateTextureResource(i);
+						resource.Metadata.TileBM = info.TileBM;
 						info = resource.Metadata;
 					}
 					
-					// check if texture needs an update
-					if (info.Level != FLevel[i] || info.Col != FCol[i] || info.Row != FRow[i])
+					// check if texture needs an update: a new position or a new file
+					if (FFilename.IsChanged || info.Level != FLevel[i] || info.Col != FCol[i] || info.Row != FRow[i])
 					{
 						info.Level = FLevel[i];
 						info.Col = FCol[i];
@@ -179,6 +181,7 @@ namespace VVVV.Nodes
 
 					FTextureOut[i] = resource;
 				}
+				connection.Dispose();
 			}
 		}
 
@@ -193,9 +196,8 @@ namespace VVVV.Nodes
 			    BitmapEncoder enc = new BmpBitmapEncoder();
 			    enc.Frames.Add(BitmapFrame.Create(bitmapImage));
 			    enc.Save(outStream);
-			    System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream);
-			
-			    return new System.Drawing.Bitmap(bitmap);
+			    using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(outStream))
+			        return new System.Drawing.Bitmap(bitmap);
 			}
 		}
 		
