@@ -97,8 +97,6 @@ namespace VVVV.Nodes
 		public void Evaluate( int spreadMax )
 		{
 
-			Vector4D Boundstmp = new Vector4D( 0, 0, 0, 0 );
-
 
 
 
@@ -135,8 +133,7 @@ namespace VVVV.Nodes
 						bounds[i] = x;
 					}
 
-					Boundstmp = new Vector4D(bounds[0], bounds[1], bounds[2], bounds[3]);
-					FBoundsOut[0] = Boundstmp;
+					FBoundsOut[0] = new Vector4D(bounds[0], bounds[1], bounds[2], bounds[3]);
 				}
 			}
 
@@ -155,15 +152,15 @@ namespace VVVV.Nodes
 						TextureResource<Info> textureOut = FTextureOut[i];
 						Info info = textureOut.Metadata;
 
-						using (SQLiteCommand Bitmap = new SQLiteCommand( con )) 
+						using (SQLiteCommand command = new SQLiteCommand( con )) 
 						{
-							Bitmap.CommandText = "SELECT [tile_data] FROM [tiles] WHERE zoom_level = @zoom AND tile_column = @col AND tile_row = @row";
-							Bitmap.Parameters.Add( new SQLiteParameter( "zoom", FLevel[i] ) );
-							Bitmap.Parameters.Add( new SQLiteParameter( "col", FCol[i] ) );
-							Bitmap.Parameters.Add( new SQLiteParameter( "row", FRow[i] ) );
+							command.CommandText = "SELECT [tile_data] FROM [tiles] WHERE zoom_level = @zoom AND tile_column = @col AND tile_row = @row";
+							command.Parameters.Add( new SQLiteParameter( "zoom", FLevel[i] ) );
+							command.Parameters.Add( new SQLiteParameter( "col", FCol[i] ) );
+							command.Parameters.Add( new SQLiteParameter( "row", FRow[i] ) );
 							// ExecuteScalar gives null when no tile row matches, and the null
 							// check below handles that case.
-							Byte[] BLOBData = (Byte[])Bitmap.ExecuteScalar();
+							Byte[] BLOBData = (Byte[])command.ExecuteScalar();
 							if (info.TileBM != null) info.TileBM.Dispose();
 							if (BLOBData == null)
 							{
@@ -250,8 +247,7 @@ namespace VVVV.Nodes
 
 		public Image getImage( MemoryStream MemoryStream )
 		{
-			Image Img = Image.FromStream( MemoryStream );
-			return Img;
+			return Image.FromStream( MemoryStream );
 		}
 
 
