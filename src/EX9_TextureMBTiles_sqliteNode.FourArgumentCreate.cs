@@ -84,7 +84,6 @@ namespace VVVV.Nodes
 		
 		public void Evaluate(int spreadMax)
 		{
-			var Bounds = new Vector4D(0,0,0,0);
 			if (FFilename.IsChanged)
 			{
 				// FailIfMissing=True means a wrong path fails to open instead of creating a new
@@ -115,8 +114,7 @@ namespace VVVV.Nodes
 							Double.TryParse(SplitBoundsData[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val);
 							BoundsToCopy[i] = val;
 						}
-					Bounds = new Vector4D(BoundsToCopy[0],BoundsToCopy[1],BoundsToCopy[2],BoundsToCopy[3]);
-					FBoundsOut[0] = Bounds;
+					FBoundsOut[0] = new Vector4D(BoundsToCopy[0],BoundsToCopy[1],BoundsToCopy[2],BoundsToCopy[3]);
 				}
 			}
 			
@@ -204,9 +202,7 @@ namespace VVVV.Nodes
 		//converts a byte stream to an Image
 		public System.Drawing.Image getImage(MemoryStream MemoryStream)
 		{
-			System.Drawing.Image image = System.Drawing.Image.FromStream((System.IO.Stream)MemoryStream);
-			
-			return image;
+			return System.Drawing.Image.FromStream(MemoryStream);
 		}
 
 		
