@@ -79,10 +79,9 @@ namespace VVVV.Nodes
 		public static Vector2D ConvertPixelsToTile(double px, double py, int tileSize = 256)
 		{
 			// Ceiling minus one puts a pixel lying exactly on a tile border into the lower tile,
-			// so 256 px at tileSize 256 gives tile 0; 0 px gives tile -1. The divisor is cast to
-			// float first.
-			int tx = (int)Math.Ceiling( px / (float)tileSize ) - 1;
-			int ty = (int)Math.Ceiling( py / (float)tileSize ) - 1;
+			// so 256 px at tileSize 256 gives tile 0; 0 px gives tile -1.
+			int tx = (int)Math.Ceiling( px / tileSize ) - 1;
+			int ty = (int)Math.Ceiling( py / tileSize ) - 1;
 			return new Vector2D(tx, ty);
 		}
 	}
