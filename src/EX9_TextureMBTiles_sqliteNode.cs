@@ -111,11 +111,11 @@ namespace VVVV.Nodes
 					// The name is compared in lower case, so 'Bounds' or 'BOUNDS' also match.
 					Metadata.CommandText = "SELECT [value] FROM [metadata] WHERE lower([name]) = 'bounds';";
 					object res = Metadata.ExecuteScalar();
-					string s = Convert.ToString(res); //no bounds row gives "". For example '-116.1767736,32.5236913,-113.8759511,39.01503109'
+					string boundsStr = Convert.ToString(res); //no bounds row gives "". For example '-116.1767736,32.5236913,-113.8759511,39.01503109'
 
 					// Convert boundsStr into an array of 4 numbers
-					string[] boundsStrings = s.Split( ',' );
-					FLogger.Log( LogType.Debug, "Bounds: " + s );
+					string[] boundsStrings = boundsStr.Split( ',' );
+					FLogger.Log( LogType.Debug, "Bounds: " + boundsStr );
 					if (boundsStrings.Length != 4)
 					{
 						FLogger.Log( LogType.Debug, string.Format( "The MBTiles cache file {0} has invalid bounds in the metadata.", FFilename[0] ) );
